@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SolviFen;
+
+public partial class App : Application
+{
+}
