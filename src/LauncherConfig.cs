@@ -4,13 +4,15 @@ namespace SolviFen;
 
 /// <summary>
 /// Settings for the launcher. BaseUrl ends with a slash because ManifestUrl and FileUrl append to
-/// it directly.
+/// it directly. The environment variable LAUNCHER_HOST, when set, replaces the download host; it
+/// ends with a slash too, for example "http://127.0.0.1:8080/".
 /// </summary>
 public static class LauncherConfig
 {
-    public const string BaseUrl            = "https://downloads.example/otclient/";
+    public static string DownloadHost => Environment.GetEnvironmentVariable("LAUNCHER_HOST") ?? "https://downloads.example/";
+    public static string BaseUrl            => DownloadHost + "otclient/";
     public const string ManifestFile       = "manifest.json";
-    public const string BootstrapZipUrl = "https://downloads.example/downloads/otclient.zip";
+    public static string BootstrapZipUrl => DownloadHost + "downloads/otclient.zip";
     public const string ClientFolderName   = "Dramevan";
     public const string ClientExe          = "otclient.exe";
 
