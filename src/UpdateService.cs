@@ -87,7 +87,7 @@ public sealed class UpdateService
 
             // Deletion runs after the diff and before downloads, using the same manifest, so
             // freshly fetched files are never deleted.
-            int removed = await Task.Run(() => RemoveUnknown(manifest, ct), ct);
+            int removed = LauncherConfig.RemoveUnknownFiles ? await Task.Run(() => RemoveUnknown(manifest, ct), ct) : 0;
             if (removed > 0) Log($"Usunieto {removed} nieautoryzowanych plikow.");
 
             if (toDownload.Count == 0)
@@ -251,7 +251,7 @@ public sealed class UpdateService
             string json = await _http.GetStringAsync(url, ct);
             return JsonConvert.DeserializeObject<Manifest>(json);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             Log("Pobieranie manifestu nieudane: " + ex.Message);
             return null;
@@ -371,7 +371,7 @@ public sealed class UpdateService
             {
                 await DownloadOneAsync(entry, ct);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 // A single failed file is logged and does not stop the others. RunAsync still
                 // reports success afterwards.
