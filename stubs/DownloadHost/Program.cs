@@ -16,8 +16,9 @@ if (args.Length < 1)
 }
 string served = Directory.CreateTempSubdirectory("DownloadHost").FullName;
 DownloadHost.Publish(args[0], served);
-using var host = new DownloadHost(served, args.Length > 1 ? args[1] : "http://127.0.0.1:8080/");
-Console.WriteLine($"Download host at {host.Address}, serving {served}");
+string address = args.Length > 1 ? args[1] : "http://127.0.0.1:8080/";
+using var host = new DownloadHost(served, address);
+Console.WriteLine($"Download host at {address}, serving {served}");
 Thread.Sleep(Timeout.Infinite);
 return 0;
 
@@ -28,13 +29,10 @@ namespace Stubs
         private readonly HttpListener _listener = new();
         private readonly string _root;
 
-        public string Address { get; }
-
         /// <summary>Serves the files of servedFolder at address, which ends with a slash.</summary>
         public DownloadHost(string servedFolder, string address)
         {
             _root = Path.GetFullPath(servedFolder);
-            Address = address;
             _listener.Prefixes.Add(address);
             _listener.Start();
             _ = Task.Run(ServeAsync);
