@@ -151,6 +151,27 @@ public sealed class UpdateServiceTests : IDisposable
         Assert.False(await Run(new CancellationToken(canceled: true)));
     }
 
+    [Fact]
+    public async Task CancelDuringDownloadsFails()
+    {
+        Install();
+        File.Delete(Installed("data/a.dat"));
+        // Once the files to fetch are known, the host stops answering and the user cancels.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var cts = new CancellationTokenSource();
+        var updater = new UpdateService();
+        updater.OnLog += m =>
+        {
+            if (!m.EndsWith("do pobrania.")) return;
+            Environment.SetEnvironmentVariable("LAUNCHER_HOST", $"http://{silent.LocalEndpoint}/");
+            cts.CancelAfter(200);
+        };
+
+        Assert.False(await updater.RunAsync(cts.Token));
+        silent.Stop();
+    }
+
     // ---------- Faulty host ----------
 
     [Fact]
