@@ -80,7 +80,7 @@ public sealed class UpdateServiceTests : IDisposable
                 writer.Write("x");
     }
 
-    // ---------- The jobs ----------
+    // ---------- First run, update and cleanup ----------
 
     [Fact]
     public async Task FirstRunInstallsTheClientFromTheZip()
